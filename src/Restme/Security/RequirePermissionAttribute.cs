@@ -1,10 +1,13 @@
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+
 namespace TorroZo.Common.Hosting.AspNetCore.Security;
 
 /// <summary>
 /// Specifies that the method or class requires specific permissions to access
 /// </summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
-public class RequirePermissionAttribute : Attribute
+public class RequirePermissionAttribute : Attribute, IAuthorizationFilter
 {
     /// <summary>
     /// Creates a new RequirePermissionAttribute
@@ -34,4 +37,26 @@ public class RequirePermissionAttribute : Attribute
     /// How to match multiple permissions
     /// </summary>
     public PermissionMatchMode MatchMode { get; }
+
+    /// <summary>
+    /// Challenges an unauthenticated caller and forbids one whose 'permission' claims do not match
+    /// </summary>
+    public void OnAuthorization(AuthorizationFilterContext context)
+    {
+        var user = context.HttpContext.User;
+        if (user.Identity?.IsAuthenticated != true)
+        {
+            context.Result = new ChallengeResult();
+            return;
+        }
+
+        var held = user.FindAll("permission").Select(claim => claim.Value).ToHashSet();
+        var permitted = MatchMode == PermissionMatchMode.All
+            ? Permissions.All(held.Contains)
+            : Permissions.Any(held.Contains);
+        if (!permitted)
+        {
+            context.Result = new ForbidResult();
+        }
+    }
 }

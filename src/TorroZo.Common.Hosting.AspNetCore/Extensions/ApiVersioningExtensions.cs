@@ -1,5 +1,6 @@
 using Asp.Versioning;
 using TorroZo.Common.Hosting.AspNetCore.Configuration;
+using TorroZo.Common.Hosting.AspNetCore.Services;
 
 namespace TorroZo.Common.Hosting.AspNetCore.Extensions
 {
@@ -18,6 +19,24 @@ namespace TorroZo.Common.Hosting.AspNetCore.Extensions
             var config = new ApiVersioningConfiguration();
             configureAction(config);
             return services.AddTorroZoApiVersioning(config);
+        }
+
+        /// <summary>
+        /// Adds API versioning services with the given configuration
+        /// </summary>
+        public static IServiceCollection AddTorroZoApiVersioning(
+            this IServiceCollection services,
+            ApiVersioningConfiguration configuration)
+        {
+            services.AddSingleton(configuration);
+            services.AddSingleton<IApiVersioningService, ApiVersioningService>();
+            services.AddApiVersioning(options =>
+            {
+                options.DefaultApiVersion = new ApiVersion(configuration.DefaultMajorVersion, configuration.DefaultMinorVersion);
+                options.AssumeDefaultVersionWhenUnspecified = configuration.AssumeDefaultVersionWhenUnspecified;
+                options.ReportApiVersions = true;
+            }).AddMvc();
+            return services;
         }
 
         /// <summary>

@@ -171,7 +171,7 @@ public static class AspNetCoreAppTypeExtensions
                     
                     // Apply user custom options
                     lifecycleOptions?.SwaggerOptions?.Invoke(options);
-                }, useAdvancedFeatures: true);
+                }, enableCustomTags: true);
             }
         }
 
@@ -199,6 +199,11 @@ public static class AspNetCoreAppTypeExtensions
 
             // Add HTTP context accessor
             builder.Services.AddHttpClient().AddHttpContextAccessor();
+            builder.Services.AddScoped<TorroZo.Common.Security.ITenantContext, Security.HttpTenantContext>();
+
+            // Serves GET /metrics; the pipeline's own instance comes from UseMiddleware
+            builder.Services.AddSingleton(provider => new Metrics.PrometheusMiddleware(
+                _ => Task.CompletedTask, provider.GetRequiredService<ILogger<Metrics.PrometheusMiddleware>>(), provider));
 
             // Configure MVC controllers
             builder.Services.AddControllers(options =>

@@ -56,6 +56,14 @@ namespace TorroZo.Common.Hosting.AspNetCore.Extensions
                 }
             );
 
+            // Run the lifecycle actions registered for before service configuration
+            var pipelineBuilder = new Pipeline.UnifiedPipelineBuilder();
+            options.ConfigurePipeline?.Invoke(pipelineBuilder);
+            foreach (var lifecycleAction in pipelineBuilder.GetLifecycleActionsByStage(Pipeline.LifecycleStage.BeforeServiceConfiguration))
+            {
+                (lifecycleAction.Action as Action<IHostApplicationBuilder>)?.Invoke(builder);
+            }
+
             // 2. Configure ASP.NET Core specific services (Web-specific only)
             builder.ConfigureAppTypeServices<T>(
                 appConfig: appConfig,
@@ -63,7 +71,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Extensions
                 corsOptions: options.CorsOptions,
                 apiVersioningOptions: options.ApiVersioningOptions,
                 rateLimitingOptions: null,
-                lifecycleOptions: null
+                lifecycleOptions: options
             );
             
             return builder;
@@ -141,8 +149,14 @@ namespace TorroZo.Common.Hosting.AspNetCore.Extensions
                     }
                     
                     // Apply custom middleware at specific stages
-                    var pipelineBuilder = new Pipeline.OeAppPipelineBuilder();
+                    var pipelineBuilder = new Pipeline.UnifiedPipelineBuilder();
                     options.ConfigurePipeline(pipelineBuilder);
+
+                    // Run the lifecycle actions registered for after service configuration on the built app
+                    foreach (var lifecycleAction in pipelineBuilder.GetLifecycleActionsByStage(Pipeline.LifecycleStage.AfterServiceConfiguration))
+                    {
+                        (lifecycleAction.Action as Action<IHost>)?.Invoke(app);
+                    }
                     
                     // Execute custom middleware at their registered stages
                     var beforeAuthMiddlewares = pipelineBuilder.GetMiddlewaresByStage(Pipeline.MiddlewarePipelineStage.BeforeAuthentication);

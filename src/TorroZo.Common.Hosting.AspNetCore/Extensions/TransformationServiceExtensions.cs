@@ -31,6 +31,9 @@ public static class TransformationServiceExtensions
         where TTransformer : class, IModelTransformer
     {
         services.AddScoped<TTransformer>();
+
+        // The transformation service takes every transformer registered as IModelTransformer when it is created
+        services.AddSingleton<IModelTransformer>(provider => ActivatorUtilities.CreateInstance<TTransformer>(provider));
         
         // Register the transformer with the transformation service
         services.AddScoped<TTransformer>(provider =>
@@ -59,7 +62,7 @@ public static class TransformationServiceExtensions
         });
 
         // Remove any TorroZoApiOutputFormatter instances from the MVC output formatters
-        services.PostConfigure<MvcOptions>(options =>
+        services.AddOptions<MvcOptions>().PostConfigure<TorroZoApiOutputFormatter>((options, formatter) =>
         {
             for (int i = options.OutputFormatters.Count - 1; i >= 0; i--)
             {
@@ -68,6 +71,9 @@ public static class TransformationServiceExtensions
                     options.OutputFormatters.RemoveAt(i);
                 }
             }
+
+            // The registered formatter, with transformation support, takes their place
+            options.OutputFormatters.Insert(0, formatter);
         });
 
         return services;

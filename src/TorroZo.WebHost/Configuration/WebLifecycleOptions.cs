@@ -11,7 +11,7 @@ public class WebLifecycleOptions : LifecycleOptions
     /// <summary>
     /// Configuration delegate for configuring the application pipeline
     /// </summary>
-    public Action<OeAppPipelineBuilder>? ConfigurePipeline { get; set; }
+    public Action<UnifiedPipelineBuilder>? ConfigurePipeline { get; set; }
     
     /// <summary>
     /// Whether to enable CORS

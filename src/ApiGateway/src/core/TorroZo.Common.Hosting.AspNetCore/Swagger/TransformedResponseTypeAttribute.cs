@@ -8,7 +8,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Swagger
     public class TransformedResponseTypeAttribute : TransformedResponseAttribute
     {
         public TransformedResponseTypeAttribute(Type originalType, string? contextIdentifier = null, int statusCode = 200, bool showTransformedStructure = true) 
-            : base(originalType, contextIdentifier, statusCode, showTransformedStructure)
+            : base(originalType, statusCode, contextIdentifier, showTransformedStructure)
         {
         }
     }
