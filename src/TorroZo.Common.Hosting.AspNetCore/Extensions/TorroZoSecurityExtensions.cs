@@ -24,6 +24,7 @@ public static class TorroZoSecurityExtensions
             .Configure<IConfiguration, IServiceProvider>((options, configuration, provider) =>
             {
                 var parameters = options.TokenValidationParameters;
+                parameters.ValidateIssuerSigningKey = true;
                 parameters.ValidateIssuer = false;
                 parameters.ValidateAudience = false;
 
