@@ -1,0 +1,101 @@
+using System.IO.Compression;
+using System.Net;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using TorroZo.Common.Hosting.AspNetCore.Services;
+using TorroZo.Restme.RateLimiting.Extensions;
+using Xunit;
+
+namespace TorroZo.Tests;
+
+public class FeatureTests
+{
+    [Fact]
+    public async Task MetricsAreServedWithoutToken()
+    {
+        await using var service = await TestHost.StartAsync<TorroZoApiServiceConfig>();
+        await service.GetAsync("/probe");
+
+        var response = await service.GetAsync("/metrics");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("text/plain; version=0.0.4; charset=utf-8", response.Content.Headers.ContentType!.ToString());
+        Assert.Contains("torrozo_uptime_seconds ", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task JsonAnswersAreCompressed()
+    {
+        await using var service = await TestHost.StartAsync<TorroZoApiServiceConfig>();
+        var token = TestHost.Token();
+
+        var response = await service.SendAsync(HttpMethod.Get, "/probe/plain", token,
+            request => request.Headers.AcceptEncoding.ParseAdd("gzip"));
+
+        Assert.Equal("gzip", Assert.Single(response.Content.Headers.ContentEncoding));
+        using var reader = new StreamReader(new GZipStream(await response.Content.ReadAsStreamAsync(), CompressionMode.Decompress));
+        Assert.Equal(await service.GetStringAsync("/probe/plain", token), await reader.ReadToEndAsync());
+    }
+
+    [Fact]
+    public async Task CorsAnswersPreflightOnlyWhenEnabled()
+    {
+        await using var enabled = await TestHost.StartAsync<TorroZoApiServiceConfig>(options: options => options.EnableCors = true);
+        await using var disabled = await TestHost.StartAsync<TorroZoApiServiceConfig>();
+        static void Preflight(HttpRequestMessage request)
+        {
+            request.Headers.Add("Origin", "http://frontend.test");
+            request.Headers.Add("Access-Control-Request-Method", "GET");
+        }
+
+        var allowed = await enabled.SendAsync(HttpMethod.Options, "/probe", configure: Preflight);
+        var refused = await disabled.SendAsync(HttpMethod.Options, "/probe", configure: Preflight);
+
+        Assert.Equal("*", Assert.Single(allowed.Headers.GetValues("Access-Control-Allow-Origin")));
+        Assert.False(refused.Headers.Contains("Access-Control-Allow-Origin"));
+    }
+
+    [Fact]
+    public async Task TenantContextReadsTheTokenClaims()
+    {
+        await using var service = await TestHost.StartAsync<TorroZoApiServiceConfig>();
+
+        var tenant = JsonDocument.Parse(await service.GetStringAsync("/probe/tenant",
+            TestHost.Token("tenant_id=acme", "role=Cashier"))).RootElement.GetProperty("data");
+        var noTenant = JsonDocument.Parse(await service.GetStringAsync("/probe/tenant",
+            TestHost.Token())).RootElement.GetProperty("data");
+
+        Assert.Equal("acme", tenant.GetProperty("tenantId").GetString());
+        Assert.Equal("user-1", tenant.GetProperty("userId").GetString());
+        Assert.Equal("Cashier", tenant.GetProperty("roles")[0].GetString());
+        Assert.True(tenant.GetProperty("isValid").GetBoolean());
+        Assert.False(noTenant.GetProperty("isValid").GetBoolean());
+    }
+
+    [Fact]
+    public async Task RequestsPastThePermitLimitAreRefused()
+    {
+        await using var service = await TestHost.StartAsync<TorroZoApiServiceConfig>(
+            services: builder => builder.Services.AddRateLimiting(options => options.PermitLimit = 2));
+        var token = TestHost.Token();
+
+        await service.GetAsync("/probe", token);
+        Assert.Equal(HttpStatusCode.OK, (await service.GetAsync("/probe", token)).StatusCode);
+        Assert.Equal(HttpStatusCode.TooManyRequests, (await service.GetAsync("/probe", token)).StatusCode);
+    }
+
+    [Fact]
+    public async Task ApiVersionsAreRoutedAndListed()
+    {
+        await using var service = await TestHost.StartAsync<TorroZoApiServiceConfig>();
+        var token = TestHost.Token();
+
+        var answer = JsonDocument.Parse(await service.GetStringAsync("/versioned/two?api-version=2.0", token));
+        var unsupported = await service.GetAsync("/versioned/two?api-version=3.0", token);
+
+        Assert.Equal("2.0", answer.RootElement.GetProperty("data").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, unsupported.StatusCode);
+        Assert.Equal(["1.0", "2.0"], service.App.Services.GetRequiredService<IApiVersioningService>()
+            .GetSupportedVersions().Select(version => version.ToString()));
+    }
+}
