@@ -1,3 +1,5 @@
+using TorroZo.Common.Hosting.AspNetCore.Swagger;
+
 namespace TorroZo.Common.ModelTransformation;
 
 /// <summary>
@@ -17,6 +19,6 @@ public class TransformationContext
     /// </summary>
     public static TransformationContext CreateForEndpoint(string httpMethod, string routeTemplate, string? controllerName)
     {
-        return Create($"{httpMethod.ToUpperInvariant()}:{routeTemplate}");
+        return Create(TransformedResponseAttribute.CreateContextIdentifier(httpMethod, routeTemplate));
     }
 }
