@@ -1,7 +1,10 @@
 using System.IO.Compression;
 using System.Net;
 using System.Text.Json;
+using Asp.Versioning;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using TorroZo.Common.Hosting.AspNetCore.Configuration;
 using TorroZo.Common.Hosting.AspNetCore.Services;
 using TorroZo.Restme.RateLimiting.Extensions;
 using Xunit;
@@ -73,29 +76,55 @@ public class FeatureTests
     }
 
     [Fact]
-    public async Task RequestsPastThePermitLimitAreRefused()
+    public async Task RequestsPastThePermitLimitAreRefusedForApiServicesOnly()
     {
-        await using var service = await TestHost.StartAsync<TorroZoApiServiceConfig>(
-            services: builder => builder.Services.AddRateLimiting(options => options.PermitLimit = 2));
+        static void Limit(WebApplicationBuilder builder) => builder.Services.AddRateLimiting(options =>
+        {
+            options.PermitLimit = 2;
+            options.Window = TimeSpan.FromMinutes(5);
+        });
+        await using var api = await TestHost.StartAsync<TorroZoApiServiceConfig>(services: Limit);
+        await using var origin = await TestHost.StartAsync<OriginConfig>(services: Limit);
         var token = TestHost.Token();
 
-        await service.GetAsync("/probe", token);
-        Assert.Equal(HttpStatusCode.OK, (await service.GetAsync("/probe", token)).StatusCode);
-        Assert.Equal(HttpStatusCode.TooManyRequests, (await service.GetAsync("/probe", token)).StatusCode);
+        var answers = new List<HttpStatusCode>();
+        for (var request = 0; request < 3; request++)
+            answers.Add((await api.GetAsync("/probe", token)).StatusCode);
+        for (var request = 0; request < 3; request++)
+            await origin.GetStringAsync("/probe", token);
+
+        Assert.Equal([HttpStatusCode.OK, HttpStatusCode.OK, HttpStatusCode.TooManyRequests], answers);
     }
 
     [Fact]
-    public async Task ApiVersionsAreRoutedAndListed()
+    public async Task ApiVersionsAreRoutedToTheirActions()
     {
         await using var service = await TestHost.StartAsync<TorroZoApiServiceConfig>();
         var token = TestHost.Token();
+        async Task<string?> Data(string path) =>
+            JsonDocument.Parse(await service.GetStringAsync(path, token)).RootElement.GetProperty("data").GetString();
 
-        var answer = JsonDocument.Parse(await service.GetStringAsync("/versioned/two?api-version=2.0", token));
-        var unsupported = await service.GetAsync("/versioned/two?api-version=3.0", token);
+        Assert.Equal("one:1.0", await Data("/versioned"));
+        Assert.Equal("two:2.0", await Data("/versioned?api-version=2.0"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await service.GetAsync("/versioned?api-version=3.0", token)).StatusCode);
+        var versions = service.App.Services.GetRequiredService<IApiVersioningService>();
+        Assert.Equal(["1.0", "2.0"], versions.GetSupportedVersions().Select(version => version.ToString()));
+        Assert.Equal(new ApiVersion(2, 0), versions.GetLatestVersion());
+        var info = versions.GetVersionInfo(new ApiVersion(1, 0));
+        Assert.True(info.IsDefault && info.IsSupported && !info.IsLatest);
+    }
 
-        Assert.Equal("2.0", answer.RootElement.GetProperty("data").GetString());
-        Assert.Equal(HttpStatusCode.BadRequest, unsupported.StatusCode);
-        Assert.Equal(["1.0", "2.0"], service.App.Services.GetRequiredService<IApiVersioningService>()
-            .GetSupportedVersions().Select(version => version.ToString()));
+    [Fact]
+    public void UnreadableVersionsAreDroppedAndTheDefaultIsAdded()
+    {
+        var versions = new ApiVersioningService(new ApiVersioningConfiguration
+        {
+            DefaultMajorVersion = 1,
+            DefaultMinorVersion = 5,
+            SupportedVersions = ["2.0", "latest", "1"]
+        });
+
+        Assert.Equal(["1.0", "1.5", "2.0"], versions.GetSupportedVersions().Select(version => version.ToString()));
+        Assert.False(versions.GetVersionInfo(new ApiVersion(3, 0)).IsSupported);
     }
 }

@@ -32,6 +32,8 @@ public class SterlingConfig : IAppConfig;
 
 public class KortexConfig : IAppConfig;
 
+public class OriginConfig : IAppConfig;
+
 // An application's own services, registered by their I+Name interface
 public interface IFooService;
 
@@ -128,9 +130,13 @@ public class ProbeController : ControllerBase
 [ApiVersion("2.0")]
 public class VersionedController : ControllerBase
 {
-    [HttpGet("two")]
+    [HttpGet]
+    [MapToApiVersion("1.0")]
+    public object One() => "one:" + ApiVersioningExtensions.GetRequestedApiVersion(HttpContext);
+
+    [HttpGet]
     [MapToApiVersion("2.0")]
-    public object Two() => ApiVersioningExtensions.GetRequestedApiVersion(HttpContext)!.ToString();
+    public object Two() => "two:" + ApiVersioningExtensions.GetRequestedApiVersion(HttpContext);
 }
 
 /// <summary>
