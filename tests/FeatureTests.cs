@@ -105,8 +105,8 @@ public class FeatureTests
             JsonDocument.Parse(await service.GetStringAsync(path, token)).RootElement.GetProperty("data").GetString();
 
         Assert.Equal("one:1.0", await Data("/versioned"));
-        Assert.Equal("two:2.0", await Data("/versioned?api-version=2.0"));
-        Assert.Equal(HttpStatusCode.BadRequest, (await service.GetAsync("/versioned?api-version=3.0", token)).StatusCode);
+        Assert.Equal("two:2.0", await Data("/versioned/two?api-version=2.0"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await service.GetAsync("/versioned/two?api-version=3.0", token)).StatusCode);
         var versions = service.App.Services.GetRequiredService<IApiVersioningService>();
         Assert.Equal(["1.0", "2.0"], versions.GetSupportedVersions().Select(version => version.ToString()));
         Assert.Equal(new ApiVersion(2, 0), versions.GetLatestVersion());

@@ -134,7 +134,7 @@ public class VersionedController : ControllerBase
     [MapToApiVersion("1.0")]
     public object One() => "one:" + ApiVersioningExtensions.GetRequestedApiVersion(HttpContext);
 
-    [HttpGet]
+    [HttpGet("two")]
     [MapToApiVersion("2.0")]
     public object Two() => "two:" + ApiVersioningExtensions.GetRequestedApiVersion(HttpContext);
 }
