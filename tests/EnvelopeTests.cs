@@ -90,5 +90,12 @@ public class EnvelopeTests
                 .GetProperty("properties").EnumerateObject().Select(p => p.Name));
             Assert.Equal("Diagnostics", operation.GetProperty("tags")[0].GetString());
         }
+        JsonElement Schema(string path) => document.GetProperty("paths").GetProperty(path).GetProperty("get")
+            .GetProperty("responses").GetProperty("200").GetProperty("content").GetProperty("application/json").GetProperty("schema");
+        Assert.Equal(["success", "data", "error", "errorCode", "timestamp"],
+            Schema("/probe/badge").GetProperty("properties").EnumerateObject().Select(p => p.Name));
+        Assert.Equal("array", Schema("/probe/customers").GetProperty("type").GetString());
+        Assert.Equal(["id", "name"], Schema("/probe/customers").GetProperty("items").GetProperty("properties")
+            .EnumerateObject().Select(p => p.Name));
     }
 }

@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Text.Json;
 using Asp.Versioning;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using TorroZo.Common.Hosting.AspNetCore.Configuration;
@@ -24,6 +25,20 @@ public class FeatureTests
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("text/plain; version=0.0.4; charset=utf-8", response.Content.Headers.ContentType!.ToString());
         Assert.Contains("torrozo_uptime_seconds ", await response.Content.ReadAsStringAsync());
+        var timeZone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "America/New_York");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var metrics = await (await service.GetAsync("/metrics")).Content.ReadAsStringAsync();
+            var uptime = metrics.Split('\n').Single(line => line.StartsWith("torrozo_uptime_seconds "));
+            Assert.InRange(double.Parse(uptime.Split(' ')[1]), 0, 3600);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", timeZone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]
@@ -73,6 +88,11 @@ public class FeatureTests
         Assert.Equal("Cashier", tenant.GetProperty("roles")[0].GetString());
         Assert.True(tenant.GetProperty("isValid").GetBoolean());
         Assert.False(noTenant.GetProperty("isValid").GetBoolean());
+        await using var unmapped = await TestHost.StartAsync<TorroZoApiServiceConfig>(services: builder => builder.Services
+            .PostConfigure<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme, options => options.MapInboundClaims = false));
+        var roles = JsonDocument.Parse(await unmapped.GetStringAsync("/probe/tenant",
+            TestHost.Token("role=Cashier", "role=Clerk"))).RootElement.GetProperty("data").GetProperty("roles");
+        Assert.Equal(["Cashier", "Clerk"], roles.EnumerateArray().Select(role => role.GetString()));
     }
 
     [Fact]
@@ -121,10 +141,10 @@ public class FeatureTests
         {
             DefaultMajorVersion = 1,
             DefaultMinorVersion = 5,
-            SupportedVersions = ["2.0", "latest", "1"]
+            SupportedVersions = ["2.0", "latest", "1", "1.10"]
         });
 
-        Assert.Equal(["1.0", "1.5", "2.0"], versions.GetSupportedVersions().Select(version => version.ToString()));
+        Assert.Equal(["1.0", "1.5", "1.10", "2.0"], versions.GetSupportedVersions().Select(version => version.ToString()));
         Assert.False(versions.GetVersionInfo(new ApiVersion(3, 0)).IsSupported);
     }
 }

@@ -36,6 +36,10 @@ public class LifecycleTests
         Assert.Same(service.App, afterHost);
         Assert.Equal(["before-authentication", "after-authentication", "after-authorization"],
             response.Headers.GetValues("X-Stage"));
+        var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => TestHost.StartAsync<TorroZoApiServiceConfig>(
+            options: options => options.ConfigurePipeline = pipeline => pipeline
+                .AddAfterAuthentication(_ => throw new InvalidOperationException("broken middleware"))));
+        Assert.Equal("broken middleware", failure.Message);
     }
 
     [Fact]

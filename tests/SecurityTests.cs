@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
 using TorroZo.Common.Hosting.AspNetCore.Authentication;
 using Xunit;
@@ -24,6 +25,11 @@ public class SecurityTests
 
         Assert.Equal(HttpStatusCode.OK, (await service.GetAsync("/probe", TestHost.Token())).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await service.GetAsync("/probe", TestHost.Token(otherKey))).StatusCode);
+        await using var bound = await TestHost.StartAsync<TorroZoApiServiceConfig>([$"--torrozo:authentication:jwtSecret={TestHost.Secret}",
+            "--torrozo:authentication:issuer=origin", "--torrozo:authentication:audience=tests"]);
+        Assert.Equal(HttpStatusCode.OK, (await bound.GetAsync("/probe", TestHost.Token("iss=origin", "aud=tests"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await bound.GetAsync("/probe", TestHost.Token("iss=origin", "aud=other"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await bound.GetAsync("/probe", TestHost.Token("iss=other", "aud=tests"))).StatusCode);
     }
 
     [Fact]
@@ -50,6 +56,9 @@ public class SecurityTests
         Assert.Equal(HttpStatusCode.OK, (await service.GetAsync("/probe", TestHost.Token(RsaKey("k1")))).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await service.GetAsync("/probe", TestHost.Token(RsaKey("k2")))).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await service.GetAsync("/probe", TestHost.Token(RsaKey(null)))).StatusCode);
+        await using var cached = await TestHost.StartAsync<TorroZoApiServiceConfig>([], builder => builder.Services.AddSingleton<IJwtSigningKeyProvider>(
+            provider => new JwksSigningKeyProvider(jwksUrl, 60, provider.GetRequiredService<ILogger<JwksSigningKeyProvider>>())));
+        Assert.Equal(HttpStatusCode.OK, (await cached.GetAsync("/probe", TestHost.Token(RsaKey("k1")))).StatusCode);
     }
 
     [Fact]

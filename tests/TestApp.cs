@@ -53,15 +53,23 @@ public class Customer : ITransformable
 }
 
 /// <summary>
-/// Leaves the email out for the "customer-summary" context and for GET:/probe/customers/{id}
+/// A response type without a parameterless constructor
+/// </summary>
+public record Badge(string Label);
+
+/// <summary>
+/// Leaves the email out for the "customer-summary" context and for GET:/probe/customers/{id}, and of each customer of GET:/probe/customers
 /// </summary>
 public class CustomerSummaryTransformer : IModelTransformer
 {
     public bool CanTransform(object model, TransformationContext context) =>
-        model is Customer && context.ContextIdentifier is "customer-summary" or "GET:/probe/customers/{id}";
+        model is Customer && context.ContextIdentifier is "customer-summary" or "GET:/probe/customers/{id}"
+        || model is List<Customer> && context.ContextIdentifier is "GET:/probe/customers";
 
     public object Transform(object model, TransformationContext context)
     {
+        if (model is List<Customer> customers)
+            return customers.Select(customer => new { customer.Id, customer.Name }).ToList();
         var customer = (Customer)model;
         return new { customer.Id, customer.Name };
     }
@@ -116,6 +124,13 @@ public class ProbeController : ControllerBase
     [HttpGet("customer-type")]
     [TransformedResponseType(typeof(Customer), "customer-summary")]
     public Customer SummaryType() => new();
+
+    [HttpGet("badge")]
+    [TransformedResponse(typeof(Badge), 200, "badge")]
+    public Badge GetBadge() => new("gold");
+
+    [HttpGet("customers")]
+    public List<Customer> All() => [new()];
 
     [HttpGet("customers/{id}")]
     public Customer ById(int id) => new() { Id = id };

@@ -43,8 +43,8 @@ public static class AspNetCoreAppTypeExtensions
         var appType = OeAppTypeDetection.GetAppType<T>();
         
         // Get logger for debugging
-        var loggerFactory = builder.Services.BuildServiceProvider()
-            .GetService<Microsoft.Extensions.Logging.ILoggerFactory>();
+        using var loggingProvider = builder.Services.BuildServiceProvider();
+        var loggerFactory = loggingProvider.GetService<Microsoft.Extensions.Logging.ILoggerFactory>();
         var logger = loggerFactory?.CreateLogger(nameof(AspNetCoreAppTypeExtensions));
         
         // Override with options if provided
@@ -147,7 +147,7 @@ public static class AspNetCoreAppTypeExtensions
                     });
 
                     // Only add security definition if not already defined
-                    if (!options.SwaggerGeneratorOptions.SwaggerDocs.ContainsKey("Bearer"))
+                    if (!options.SwaggerGeneratorOptions.SecuritySchemes.ContainsKey("Bearer"))
                     {
                         options.AddSecurityDefinition("Bearer", new OpenApiSecurityScheme
                         {

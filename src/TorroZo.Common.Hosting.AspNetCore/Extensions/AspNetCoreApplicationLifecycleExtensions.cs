@@ -108,6 +108,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Extensions
                 var logger =
                     (scope.ServiceProvider.GetService<Microsoft.Extensions.Logging.ILogger<Bootstrap.BootstrapOrchestrator>>());
                 logger?.LogError(ex, "❌ Error during TorroZo web lifecycle initialization");
+                throw;
             }
         }
 
@@ -176,6 +177,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Extensions
                             {
                                 logger.LogError(ex, "❌ Error applying custom BeforeAuthentication middleware");
                             }
+                            throw;
                         }
                     }
                     
@@ -196,6 +198,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Extensions
                             {
                                 logger.LogError(ex, "❌ Error applying custom AfterAuthentication middleware");
                             }
+                            throw;
                         }
                     }
                     
@@ -216,6 +219,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Extensions
                             {
                                 logger.LogError(ex, "❌ Error applying custom AfterAuthorization middleware");
                             }
+                            throw;
                         }
                     }
                 }
@@ -231,6 +235,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Extensions
                 {
                     logger.LogError(ex, "❌ Error during unified middleware pipeline configuration");
                 }
+                throw;
             }
         }
 

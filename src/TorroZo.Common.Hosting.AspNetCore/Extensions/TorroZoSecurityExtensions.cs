@@ -15,7 +15,8 @@ public static class TorroZoSecurityExtensions
     /// <summary>
     /// Adds JWT bearer authentication trusting 'torrozo:authentication:jwtSecret' (HS256),
     /// else the keys of 'torrozo:authentication:jwksUrl', else a registered <see cref="IJwtSigningKeyProvider"/>;
-    /// the start is refused when none is configured
+    /// the start is refused when none is configured. Issuer and audience are checked when
+    /// 'torrozo:authentication:issuer' and 'torrozo:authentication:audience' are set
     /// </summary>
     public static IServiceCollection AddTorroZoAuthentication(this IServiceCollection services, IAppConfig appConfig)
     {
@@ -25,8 +26,10 @@ public static class TorroZoSecurityExtensions
             {
                 var parameters = options.TokenValidationParameters;
                 parameters.ValidateIssuerSigningKey = true;
-                parameters.ValidateIssuer = false;
-                parameters.ValidateAudience = false;
+                parameters.ValidIssuer = configuration["torrozo:authentication:issuer"];
+                parameters.ValidAudience = configuration["torrozo:authentication:audience"];
+                parameters.ValidateIssuer = !string.IsNullOrEmpty(parameters.ValidIssuer);
+                parameters.ValidateAudience = !string.IsNullOrEmpty(parameters.ValidAudience);
 
                 var jwtSecret = configuration["torrozo:authentication:jwtSecret"];
                 var jwksUrl = configuration["torrozo:authentication:jwksUrl"];

@@ -92,15 +92,16 @@ namespace TorroZo.Common.Hosting.AspNetCore.Metrics
             // Add basic uptime metric
             sb.AppendLine("# HELP torrozo_uptime_seconds Uptime in seconds");
             sb.AppendLine("# TYPE torrozo_uptime_seconds gauge");
-            var uptime = (DateTime.UtcNow - Process.GetCurrentProcess().StartTime).TotalSeconds;
+            using var process = Process.GetCurrentProcess();
+            var uptime = (DateTime.UtcNow - process.StartTime.ToUniversalTime()).TotalSeconds;
             sb.AppendLine($"torrozo_uptime_seconds {uptime:F2}");
 
             try
             {
                 // Basic Environment metrics feasible out-of-the-box
                 var gcCollections = GC.CollectionCount(0);
-                sb.AppendLine("# HELP dotnet_gc_collections Gen0 GC collections");
-                sb.AppendLine("# TYPE dotnet_gc_collections counter");
+                sb.AppendLine("# HELP dotnet_gc_collections_gen0 Gen0 GC collections");
+                sb.AppendLine("# TYPE dotnet_gc_collections_gen0 counter");
                 sb.AppendLine($"dotnet_gc_collections_gen0 {gcCollections}");
 
                 var memoryBytes = GC.GetTotalMemory(false);

@@ -74,11 +74,13 @@ public class HttpTenantContext : ITenantContext
 
         var roleClaims = user.FindAll(ClaimTypes.Role).Select(c => c.Value).ToList();
 
-        // Also check custom role claim
-        var customRoleClaim = user.FindFirst("role");
-        if (!string.IsNullOrEmpty(customRoleClaim?.Value) && !roleClaims.Contains(customRoleClaim.Value))
+        // Also check custom role claims
+        foreach (var customRoleClaim in user.FindAll("role"))
         {
-            roleClaims.Add(customRoleClaim.Value);
+            if (!string.IsNullOrEmpty(customRoleClaim.Value) && !roleClaims.Contains(customRoleClaim.Value))
+            {
+                roleClaims.Add(customRoleClaim.Value);
+            }
         }
 
         return roleClaims;

@@ -82,13 +82,13 @@ public class ApiVersioningService : IApiVersioningService
 
         try
         {
-            // Handle formats like "1.0", "2.1", etc.
-            if (double.TryParse(versionString,
-                NumberStyles.Float,
-                CultureInfo.InvariantCulture,
-                out var version))
+            // Handle formats like "1.0", "2.1", "1.10", etc.
+            var parts = versionString.Split('.');
+            if (parts.Length == 2
+                && int.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out var major)
+                && int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var minor))
             {
-                return new ApiVersion(version);
+                return new ApiVersion(major, minor);
             }
 
             // Handle integer versions like "1", "2"

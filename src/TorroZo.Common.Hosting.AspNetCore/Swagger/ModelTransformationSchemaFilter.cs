@@ -27,7 +27,7 @@ public class ModelTransformationSchemaFilter : IOperationFilter
         var methodAttributes = context.MethodInfo.GetCustomAttributes<TransformedResponseAttribute>();
         var controllerAttributes = context.MethodInfo.DeclaringType?.GetCustomAttributes<TransformedResponseAttribute>() ?? Enumerable.Empty<TransformedResponseAttribute>();
         
-        var allAttributes = methodAttributes.Concat(controllerAttributes).ToList();
+        var allAttributes = methodAttributes.Concat(controllerAttributes).DistinctBy(attribute => attribute.StatusCode).ToList();
         
         if (!allAttributes.Any())
             return;
@@ -109,7 +109,8 @@ public class ModelTransformationSchemaFilter : IOperationFilter
                 }
                 
                 // Generate actual transformed schema for the sample object
-                var transformedSchema = CreateResponseMessageSchema(transformedSample ?? sampleObject, context);
+                var transformedSchema = CreateResponseMessageSchema(transformedSample ?? sampleObject, context)
+                    ?? CreateResponseMessageSchemaForType(attribute.OriginalType, context);
                 
                 if (transformedSchema != null)
                 {
@@ -154,7 +155,7 @@ public class ModelTransformationSchemaFilter : IOperationFilter
     {
         try
         {
-            var dataSchema = context.SchemaGenerator.GenerateSchema(dataType, context.SchemaRepository) as OpenApiSchema;
+            var dataSchema = context.SchemaGenerator.GenerateSchema(dataType, context.SchemaRepository);
             
             if (dataSchema != null)
             {
@@ -179,7 +180,7 @@ public class ModelTransformationSchemaFilter : IOperationFilter
     /// <summary>
     /// Creates the standard ResponseMessageWrapper schema structure
     /// </summary>
-    private OpenApiSchema CreateResponseMessageWrapper(OpenApiSchema dataSchema)
+    private OpenApiSchema CreateResponseMessageWrapper(IOpenApiSchema dataSchema)
     {
         var properties = new Dictionary<string, IOpenApiSchema>
         {

@@ -259,6 +259,16 @@ public class TransformationAwareOperationFilter : IOperationFilter
     {
         var properties = new Dictionary<string, IOpenApiSchema>();
 
+        // A transformed collection is documented as an array of its transformed items
+        if (transformedObject is System.Collections.IEnumerable items and not string && IsCollectionType(originalType))
+        {
+            return new OpenApiSchema
+            {
+                Type = JsonSchemaType.Array,
+                Items = CreateSchemaFromObject(items.Cast<object>().FirstOrDefault(), GetCollectionElementType(originalType) ?? typeof(object), context)
+            };
+        }
+
         if (transformedObject != null)
         {
             var objType = transformedObject.GetType();

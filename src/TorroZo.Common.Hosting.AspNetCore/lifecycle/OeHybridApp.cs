@@ -30,10 +30,10 @@ public class OeHybridApp : OeApp
         var options = new WebLifecycleOptions
         {
         };
-        configureOptions?.Invoke(options);
         options.EnvironmentName = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT") 
                                ?? Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT") 
                                ?? "Production";
+        configureOptions?.Invoke(options);
         var webApp = new OeHybridApp() 
                     {
                         _configureServices = configureServices, 

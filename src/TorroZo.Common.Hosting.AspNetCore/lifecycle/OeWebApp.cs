@@ -28,10 +28,10 @@ public class OeWebApp : OeApp
         var options = new WebLifecycleOptions
         {
         };
-        configureOptions?.Invoke(options);
         options.EnvironmentName = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT") 
                                ?? Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT") 
                                ?? "Production";
+        configureOptions?.Invoke(options);
         var webApp = new OeWebApp() 
                     {
                         _configureServices = configureServices, 

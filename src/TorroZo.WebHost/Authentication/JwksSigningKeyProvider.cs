@@ -39,7 +39,8 @@ public class JwksSigningKeyProvider : IJwtSigningKeyProvider
     /// Creates a provider that downloads and caches the JWKS document at <paramref name="jwksUrl"/>.
     /// </summary>
     /// <param name="jwksUrl">Absolute JWKS URL (<c>http(s)://...</c>); required.</param>
-    /// <param name="cacheTtlSeconds">Bound on the JWKS document cache age, in seconds. <c>null</c> or
+    /// <param name="cacheTtlSeconds">Bound on the JWKS document cache age, in seconds; the automatic
+    /// refresh waits at least the framework's five-minute minimum. <c>null</c> or
     /// a non-positive value keeps the framework's default refresh intervals.</param>
     /// <param name="logger">Logger used for diagnostics.</param>
     /// <exception cref="InvalidOperationException"><paramref name="jwksUrl"/> is not an absolute
@@ -70,7 +71,9 @@ public class JwksSigningKeyProvider : IJwtSigningKeyProvider
         if (cacheTtlSeconds is > 0)
         {
             var ttl = TimeSpan.FromSeconds(cacheTtlSeconds.Value);
-            _configurationManager.AutomaticRefreshInterval = ttl;
+            _configurationManager.AutomaticRefreshInterval = ttl < BaseConfigurationManager.MinimumAutomaticRefreshInterval
+                ? BaseConfigurationManager.MinimumAutomaticRefreshInterval
+                : ttl;
             _configurationManager.RefreshInterval = ttl;
         }
     }
