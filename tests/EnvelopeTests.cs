@@ -82,8 +82,7 @@ public class EnvelopeTests
         foreach (var path in new[] { "/probe/customer", "/probe/customer-type" })
         {
             var operation = document.GetProperty("paths").GetProperty(path).GetProperty("get");
-            var schema = operation.GetProperty("responses").GetProperty("200").GetProperty("content")
-                .GetProperty("application/json").GetProperty("schema");
+            var schema = Schema(path);
             Assert.Equal(["success", "data", "error", "errorCode", "timestamp"],
                 schema.GetProperty("properties").EnumerateObject().Select(p => p.Name));
             Assert.Equal(["id", "name"], schema.GetProperty("properties").GetProperty("data")

@@ -69,7 +69,7 @@ public class CustomerSummaryTransformer : IModelTransformer
     public object Transform(object model, TransformationContext context)
     {
         if (model is List<Customer> customers)
-            return customers.Select(customer => new { customer.Id, customer.Name }).ToList();
+            return customers.Select(customer => Transform(customer, context)).ToList();
         var customer = (Customer)model;
         return new { customer.Id, customer.Name };
     }

@@ -257,8 +257,6 @@ public class TransformationAwareOperationFilter : IOperationFilter
 
     private OpenApiSchema CreateSchemaFromObject(object transformedObject, Type originalType, TransformationContext context)
     {
-        var properties = new Dictionary<string, IOpenApiSchema>();
-
         // A transformed collection is documented as an array of its transformed items
         if (transformedObject is System.Collections.IEnumerable items and not string && IsCollectionType(originalType))
         {
@@ -268,6 +266,8 @@ public class TransformationAwareOperationFilter : IOperationFilter
                 Items = CreateSchemaFromObject(items.Cast<object>().FirstOrDefault(), GetCollectionElementType(originalType) ?? typeof(object), context)
             };
         }
+
+        var properties = new Dictionary<string, IOpenApiSchema>();
 
         if (transformedObject != null)
         {
