@@ -160,13 +160,9 @@ public static class AspNetCoreAppTypeExtensions
                         });
                     }
 
-                    options.AddSecurityRequirement(doc =>
+                    options.AddSecurityRequirement(doc => new OpenApiSecurityRequirement
                     {
-                        var requirement = new OpenApiSecurityRequirement
-                        {
-                            [new OpenApiSecuritySchemeReference("Bearer", doc)] = new List<string>()
-                        };
-                        return requirement;
+                        [new OpenApiSecuritySchemeReference("Bearer", doc)] = new List<string>()
                     });
                     
                     // Apply user custom options

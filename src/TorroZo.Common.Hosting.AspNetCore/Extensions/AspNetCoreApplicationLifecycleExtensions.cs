@@ -106,7 +106,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Extensions
             catch (Exception ex)
             {
                 var logger =
-                    (scope.ServiceProvider.GetService<Microsoft.Extensions.Logging.ILogger<Bootstrap.BootstrapOrchestrator>>());
+                    scope.ServiceProvider.GetService<Microsoft.Extensions.Logging.ILogger<Bootstrap.BootstrapOrchestrator>>();
                 logger?.LogError(ex, "❌ Error during TorroZo web lifecycle initialization");
                 throw;
             }

@@ -106,7 +106,7 @@ public static class KortexAppTypeExtensions
         });
 
         logger?.LogInformation("✅ Kestrel configured for Kortex - listening on {Count} proxy ports: {Ports}",
-            httpPorts.Count, string.Join(", ", httpPorts.Select(p => $"{p.Item1}({p.Item2})")));
+            httpPorts.Count, string.Join(", ", httpPorts.Select(p => $"{p.Port}({p.Type})")));
     }
 
     /// <summary>
@@ -261,13 +261,12 @@ public class KortexRateLimitingServiceWrapper : IKortexRateLimitService
 
     public async Task<KortexRateLimitResult> CheckLimitAsync(string identifier, int limit, TimeSpan window)
     {
-        var result = new KortexRateLimitResult
+        return new KortexRateLimitResult
         {
             IsAllowed = true, // Simplified for interface compatibility
             RemainingCount = limit,
             RetryAfter = TimeSpan.Zero
         };
-        return result;
     }
 }
 

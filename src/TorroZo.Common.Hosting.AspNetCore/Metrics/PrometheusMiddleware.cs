@@ -76,7 +76,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Metrics
         {
             if (context.Request.Method != HttpMethods.Get)
             {
-                context.Response.StatusCode = 405; // Method Not Allowed
+                context.Response.StatusCode = StatusCodes.Status405MethodNotAllowed;
                 return;
             }
 
@@ -114,7 +114,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Metrics
                 // Ignore environment metric failures
             }
 
-            context.Response.StatusCode = 200;
+            context.Response.StatusCode = StatusCodes.Status200OK;
             context.Response.ContentType = "text/plain; version=0.0.4; charset=utf-8";
             await context.Response.WriteAsync(sb.ToString());
         }

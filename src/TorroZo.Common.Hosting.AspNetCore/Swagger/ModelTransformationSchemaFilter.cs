@@ -336,13 +336,7 @@ public class ModelTransformationSchemaFilter : IOperationFilter
             }
 
             // For regular classes, use the schema generator
-            var schema = context.SchemaGenerator.GenerateSchema(objType, context.SchemaRepository) as OpenApiSchema;
-            
-            if (schema != null) {
-                return schema;
-            }
-            
-            return null;
+            return context.SchemaGenerator.GenerateSchema(objType, context.SchemaRepository) as OpenApiSchema;
         }
         catch
         {

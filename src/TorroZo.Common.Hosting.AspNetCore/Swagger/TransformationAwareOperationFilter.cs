@@ -442,14 +442,12 @@ public class TransformationAwareOperationFilter : IOperationFilter
         };
 
         // Add context-specific hints
-        var schema = new OpenApiSchema
+        return new OpenApiSchema
         {
             Type = JsonSchemaType.Object,
             Description = $"Dynamically transformed {originalType.Name} response. Actual structure varies by context: {context.ContextIdentifier}",
             Properties = properties,
             AdditionalPropertiesAllowed = true
         };
-
-        return schema;
     }
 }

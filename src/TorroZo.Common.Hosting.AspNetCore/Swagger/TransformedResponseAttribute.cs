@@ -8,7 +8,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Swagger;
 [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 public class TransformedResponseAttribute : ProducesResponseTypeAttribute
 {
-    public TransformedResponseAttribute(Type originalType, int statusCode = 200, string contextIdentifier = null, bool showTransformedStructure = true)
+    public TransformedResponseAttribute(Type originalType, int statusCode = StatusCodes.Status200OK, string contextIdentifier = null, bool showTransformedStructure = true)
         : base(showTransformedStructure ? typeof(object) : originalType, statusCode)
     {
         OriginalType = originalType;

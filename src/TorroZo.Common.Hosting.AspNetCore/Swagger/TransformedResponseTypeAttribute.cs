@@ -7,7 +7,7 @@ namespace TorroZo.Common.Hosting.AspNetCore.Swagger
     /// </summary>
     public class TransformedResponseTypeAttribute : TransformedResponseAttribute
     {
-        public TransformedResponseTypeAttribute(Type originalType, string? contextIdentifier = null, int statusCode = 200, bool showTransformedStructure = true) 
+        public TransformedResponseTypeAttribute(Type originalType, string? contextIdentifier = null, int statusCode = StatusCodes.Status200OK, bool showTransformedStructure = true) 
             : base(originalType, statusCode, contextIdentifier, showTransformedStructure)
         {
         }
